@@ -114,6 +114,18 @@ namespace Platinum
                 }
             }
         }
+
+        //NPT_Result GetArgumentValue(const char* name, NPT_String& value)
+        public string GetArgumentValue(string name)
+        {
+            fixed (PLT_ActionReference** ptr = &nativePtr)
+            {
+                using (var nameStr = new EvtaroNativeString(name))
+                {
+                    return new MarshalString(PlatinumWrapper.PLT_Action__GetArgumentValue(*ptr, nameStr.NativePointer.ToPointer()));
+                }
+            }
+        }
     }
 
     #endregion
