@@ -191,16 +191,14 @@ namespace Tests
             var server = new MediaServer("Library", uuid, 8200);
             server.SetDelegate(new MediaServerEventBridge(server));
             var calls = new List<string>();
-            server.OnBrowseMetadataDelegate = (action, id, filter, start, count, sort, context) =>
-            {
-                calls.Add(string.Join("|", "metadata", id, filter, start, count, sort));
-                return 0;
-            };
-            server.OnBrowseDirectChildrenDelegate = (action, id, filter, start, count, sort, context) =>
-            {
-                calls.Add(string.Join("|", "children", id, filter, start, count, sort));
-                return 0;
-            };
+            Func<string, Func<Action, string, string, int, int, string, HttpRequestContext, int>> browse = label =>
+                (action, id, filter, start, count, sort, context) =>
+                {
+                    calls.Add(string.Join("|", label, id, filter, start, count, sort));
+                    return 0;
+                };
+            server.OnBrowseMetadataDelegate = browse("metadata");
+            server.OnBrowseDirectChildrenDelegate = browse("children");
             server.OnSearchContainerDelegate = (action, id, criteria, filter, start, count, sort, context) =>
             {
                 calls.Add(string.Join("|", "search", id, criteria, filter, start, count, sort));

@@ -75,12 +75,16 @@ public static unsafe class PlatinumWrapper
 
     private static string Text(void* chars)
     {
+        if (chars == null)
+        {
+            return "";
+        }
         var length = 0;
-        while (chars != null && ((byte*)chars)[length] != 0)
+        while (((sbyte*)chars)[length] != 0)
         {
             length++;
         }
-        return chars == null ? "" : new string((sbyte*)chars, 0, length, Encoding.UTF8);
+        return new string((sbyte*)chars, 0, length, Encoding.UTF8);
     }
 
     private static NPT_String Copy(string text)
