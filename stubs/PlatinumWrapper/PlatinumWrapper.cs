@@ -13,7 +13,7 @@ public static unsafe class PlatinumWrapper
 
     private const int FAILURE = -1;
 
-    private const string BrowseOutputs = " Filter:A_ARG_TYPE_Filter StartingIndex:A_ARG_TYPE_Index RequestedCount:A_ARG_TYPE_Count" +
+    private const string BrowseAndSearchArguments = " Filter:A_ARG_TYPE_Filter StartingIndex:A_ARG_TYPE_Index RequestedCount:A_ARG_TYPE_Count" +
         " SortCriteria:A_ARG_TYPE_SortCriteria >Result:A_ARG_TYPE_Result >NumberReturned:A_ARG_TYPE_Count" +
         " >TotalMatches:A_ARG_TYPE_Count >UpdateID:A_ARG_TYPE_UpdateID";
 
@@ -52,8 +52,8 @@ public static unsafe class PlatinumWrapper
     private static readonly string[] ContentDirectory =
     {
         "ContentDirectory",
-        "Browse ObjectID:A_ARG_TYPE_ObjectID BrowseFlag:A_ARG_TYPE_BrowseFlag" + BrowseOutputs,
-        "Search ContainerID:A_ARG_TYPE_ObjectID SearchCriteria:A_ARG_TYPE_SearchCriteria" + BrowseOutputs
+        "Browse ObjectID:A_ARG_TYPE_ObjectID BrowseFlag:A_ARG_TYPE_BrowseFlag" + BrowseAndSearchArguments,
+        "Search ContainerID:A_ARG_TYPE_ObjectID SearchCriteria:A_ARG_TYPE_SearchCriteria" + BrowseAndSearchArguments
     };
 
     private static readonly Dictionary<IntPtr, object> Objects = new Dictionary<IntPtr, object>();
