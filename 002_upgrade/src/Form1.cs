@@ -122,9 +122,7 @@ namespace upgrade
                 ServicePointManager.DefaultConnectionLimit = 1000;
                 try
                 {
-                    int value = 4032;
-                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)value;
-                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)value;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 }
                 catch
                 {
