@@ -91,18 +91,10 @@ namespace upgrade
             int y = (SystemInformation.WorkingArea.Height - base.Size.Height) / 2;
             base.StartPosition = FormStartPosition.Manual;
             base.Location = new Point(x, y);
-            BackgroundWorker backgroundWorker = new BackgroundWorker();
-            try
+            using (BackgroundWorker backgroundWorker = new BackgroundWorker())
             {
                 backgroundWorker.DoWork += bgworker_DoWork;
                 backgroundWorker.RunWorkerAsync();
-            }
-            finally
-            {
-                if (backgroundWorker != null)
-                {
-                    ((IDisposable)backgroundWorker).Dispose();
-                }
             }
         }
 
