@@ -187,20 +187,18 @@ namespace upgrade
 
         public static bool UnZipFile(string targetDirectory, string zipFileName)
         {
-            bool result;
             try
             {
                 using (ZipFile zipFile = new ZipFile(zipFileName))
                 {
                     zipFile.ExtractAll(targetDirectory, ExtractExistingFileAction.OverwriteSilently);
                 }
-                result = true;
+                return true;
             }
             catch (Exception)
             {
-                result = false;
+                return false;
             }
-            return result;
         }
     }
 }
