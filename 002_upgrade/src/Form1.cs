@@ -129,20 +129,20 @@ namespace upgrade
                 httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip;
                 httpWebRequest.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/43.0.2357.134 Safari/537.36";
                 httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                int num = Convert.ToInt32(httpWebResponse.Headers["Content-Length"]);
-                int num2 = 0;
+                int contentLength = Convert.ToInt32(httpWebResponse.Headers["Content-Length"]);
+                int totalRead = 0;
                 using (Stream responseStream = httpWebResponse.GetResponseStream())
                 {
-                    byte[] array;
-                    int num3;
+                    byte[] buffer;
+                    int bytesRead;
                     using (FileStream fileStream = new FileStream(Path.Combine(Environment.CurrentDirectory, "tmp.zip"), FileMode.Create, FileAccess.Write))
                     {
-                        array = new byte[5242880];
-                        for (num3 = responseStream.Read(array, 0, array.Length); num3 > 0; num3 = responseStream.Read(array, 0, array.Length))
+                        buffer = new byte[5242880];
+                        for (bytesRead = responseStream.Read(buffer, 0, buffer.Length); bytesRead > 0; bytesRead = responseStream.Read(buffer, 0, buffer.Length))
                         {
-                            fileStream.Write(array, 0, num3);
-                            num2 += num3;
-                            int progress = num > 0 ? (int)Math.Min(100L, (long)num2 * 100 / num) : 0;
+                            fileStream.Write(buffer, 0, bytesRead);
+                            totalRead += bytesRead;
+                            int progress = contentLength > 0 ? (int)Math.Min(100L, (long)totalRead * 100 / contentLength) : 0;
                             if (base.InvokeRequired)
                             {
                                 base.Invoke((Action)delegate
