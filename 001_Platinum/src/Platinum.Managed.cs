@@ -487,9 +487,9 @@ namespace Platinum
 
         public static TimeSpan TimeSpanFromTimestamp(NPT_TimeStamp* from)
         {
-            // Only whole seconds are used, because the cast to long drops any fraction. Example:
-            // 90 seconds become 90 × 10,000,000 = 900,000,000 ticks, a TimeSpan of 00:01:30.
-            return new TimeSpan(Convert.ToInt64((long) Nptimestamp.Seconds(from))*TimeSpan.TicksPerSecond);
+            // Only whole seconds are used. Example: 90 seconds become 90 × 10,000,000 = 900,000,000
+            // ticks, a TimeSpan of 00:01:30.
+            return new TimeSpan(Nptimestamp.Seconds(from)*TimeSpan.TicksPerSecond);
         }
 
         ///<summary>
