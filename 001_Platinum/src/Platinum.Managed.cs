@@ -993,75 +993,75 @@ namespace Platinum
         #region PLT_MediaRendererDelegate methods
         public int GetCurrentConnectionInfo(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
             // The handler's int result is returned to the native host unchanged.
-            return serverHost.OnGetCurrentConnectionInfoDelegate(actionClr);
+            return rendererHost.OnGetCurrentConnectionInfoDelegate(actionClr);
         }
 
         public int Next(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnNextDelegate(actionClr);
+            return rendererHost.OnNextDelegate(actionClr);
         }
 
         public int Pause(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnPauseDelegate(actionClr);
+            return rendererHost.OnPauseDelegate(actionClr);
         }
 
         public int Play(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnPlayDelegate(actionClr);
+            return rendererHost.OnPlayDelegate(actionClr);
         }
 
         public int Previous(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnPreviousDelegate(actionClr);
+            return rendererHost.OnPreviousDelegate(actionClr);
         }
 
         public int Seek(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnSeekDelegate(actionClr);
+            return rendererHost.OnSeekDelegate(actionClr);
         }
 
         public int Stop(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnStopDelegate(actionClr);
+            return rendererHost.OnStopDelegate(actionClr);
         }
 
         public int SetAVTransportURI(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnSetAVTransportURIDelegate(actionClr);
+            return rendererHost.OnSetAVTransportURIDelegate(actionClr);
         }
 
         /// <summary>
@@ -1070,47 +1070,47 @@ namespace Platinum
         /// </summary>
         public int SetPlayModeDelegate(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnSetPlayModeDelegate(actionClr);
+            return rendererHost.OnSetPlayModeDelegate(actionClr);
         }
 
         public int SetVolume(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnSetVolumeDelegate(actionClr);
+            return rendererHost.OnSetVolumeDelegate(actionClr);
         }
 
         public int SetVolumeDB(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnSetVolumeDBDelegate(actionClr);
+            return rendererHost.OnSetVolumeDBDelegate(actionClr);
         }
 
         public int GetVolumeDBRange(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnGetVolumeDBRangeDelegate(actionClr);
+            return rendererHost.OnGetVolumeDBRangeDelegate(actionClr);
         }
 
         public int SetMute(IntPtr mediaRenderer, PLT_ActionReference* action)
         {
-            var serverHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
+            var rendererHost = (MediaRenderer)GCHandle.FromIntPtr(mediaRenderer).Target;
 
             var actionClr = new Action(action);
 
-            return serverHost.OnSetMuteDelegate(actionClr);
+            return rendererHost.OnSetMuteDelegate(actionClr);
         }
         #endregion
     }
