@@ -174,10 +174,10 @@ namespace Platinum
         {
             get
             {
-                var var = PlatinumWrapper.PLT_ArgumentDesc__GetStateVariable(nativePtr);
+                var stateVariable = PlatinumWrapper.PLT_ArgumentDesc__GetStateVariable(nativePtr);
                 // A missing state variable yields null rather than a wrapper around a null
                 // pointer.
-                return var != null ? new StateVariable(var) : null;
+                return stateVariable != null ? new StateVariable(stateVariable) : null;
             }
         }
     }
