@@ -284,10 +284,9 @@ namespace Platinum
                 {
                     var result = PlatinumWrapper.PLT_CtrlPoint__CreateAction(*ctrlPtr, *svcPtr, actnStr.NativePointer.ToPointer());
 
-                    // Both branches wrap the native result. A failed creation still returns a
-                    // non-null Action whose pointer is null, so callers cannot detect failure by
-                    // testing the return value for null.
-                    return result == null ? new Action(null) : new Action(result);
+                    // A failed creation still returns a non-null Action whose pointer is null, so
+                    // callers cannot detect failure by testing the return value for null.
+                    return new Action(result);
                 }
             }
         }
