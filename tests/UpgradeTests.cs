@@ -21,22 +21,14 @@ namespace Tests
         {
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             var port = FreePort();
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            Task.Run(() =>
+            HttpListener listener;
+            using (var zip = new ZipFile())
+            using (var body = new MemoryStream())
             {
-                var context = listener.GetContext();
-                using (var zip = new ZipFile())
-                using (var body = new MemoryStream())
-                {
-                    zip.AddEntry("app.txt", "new version");
-                    zip.Save(body);
-                    context.Response.ContentLength64 = body.Length;
-                    body.WriteTo(context.Response.OutputStream);
-                }
-                context.Response.Close();
-            });
+                zip.AddEntry("app.txt", "new version");
+                zip.Save(body);
+                listener = Serve(port, body.ToArray());
+            }
             Environment.CurrentDirectory = folder;
 
             upgrade.Program.Main(new[] { "http://127.0.0.1:" + port + "/update.zip", "missing.exe" });
@@ -46,11 +38,15 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(folder, "tmp.zip")));
         }
 
-        [Fact]
-        public void FailedUpdateShowsTheMessageBox()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FailedUpdateShowsTheMessageBox(bool corruptZip)
         {
-            Environment.CurrentDirectory = Path.GetTempPath();
-            var start = new Thread(() => upgrade.Program.Main(new[] { "http://127.0.0.1:" + FreePort() + "/update.zip", "missing.exe" }));
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            var port = FreePort();
+            var listener = corruptZip ? Serve(port, new byte[] { 1, 2, 3 }) : null;
+            var start = new Thread(() => upgrade.Program.Main(new[] { "http://127.0.0.1:" + port + "/update.zip", "missing.exe" }));
             start.Start();
             Form box = null;
             for (var i = 0; i < 100 && box == null; i++)
@@ -65,6 +61,22 @@ namespace Tests
             var form = Application.OpenForms.OfType<upgrade.Form1>().Single();
             form.Invoke((Action)Application.Exit);
             Assert.True(start.Join(5000));
+            listener?.Stop();
+        }
+
+        private static HttpListener Serve(int port, byte[] body)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                var context = listener.GetContext();
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            return listener;
         }
 
         private static int FreePort()

@@ -160,7 +160,10 @@ namespace upgrade
                             }
                         }
                     }
-                    Form1.UnZipFile(Environment.CurrentDirectory, "tmp.zip");
+                    if (!Form1.UnZipFile(Environment.CurrentDirectory, "tmp.zip"))
+                    {
+                        throw new IOException("tmp.zip could not be unpacked");
+                    }
                     File.Delete("tmp.zip");
                     if (File.Exists(Global.STARTUP))
                     {
